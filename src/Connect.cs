@@ -3,7 +3,7 @@ using System.IO;
 using System.Diagnostics;
 using EnvDTE;
 using Extensibility;
-using Microsoft.Office.Core;
+using Microsoft.VisualStudio.CommandBars;
 using System.Runtime.InteropServices;
 using System.Reflection;
 using System.Windows.Forms;
@@ -27,7 +27,7 @@ namespace DotExplorerAddin
 
 			object[] contextGUIDS = new object[] { };
 			Commands commands = applicationObject.Commands;
-			_CommandBars commandBars = applicationObject.CommandBars;
+			_CommandBars commandBars = (_CommandBars)applicationObject.CommandBars;
 
 			try
 			{
@@ -89,11 +89,11 @@ namespace DotExplorerAddin
 		{
 			Assembly assm = Assembly.GetExecutingAssembly();
 			string path = assm.Location;
-			// Everything after the last backslash is cut off, leaving the add-in's own folder,
+			// Everything after the last path separator is cut off, leaving the add-in's own folder,
 			// where the browser is expected to sit.
-			int pos = path.LastIndexOf('\\');
+			int pos = path.LastIndexOf(Path.DirectorySeparatorChar);
 			string folder = path.Substring(0,pos);
-			string exePath = folder + "\\dotexplorer.exe";
+			string exePath = folder + Path.DirectorySeparatorChar + "dotexplorer.exe";
 			FileInfo fileInfo = new FileInfo(exePath);
 			if(!fileInfo.Exists)
 			{
@@ -136,7 +136,7 @@ namespace DotExplorerAddin
 			}
 			psi.FileName = exePath;
 			psi.WindowStyle = ProcessWindowStyle.Normal;
-			Process process = Process.Start(psi);
+			System.Diagnostics.Process process = System.Diagnostics.Process.Start(psi);
 		}
 		
 		private string GetProjectOutputFile(Project prj)

@@ -34,7 +34,7 @@ namespace DotExplorerAddin
 				// Any failure here, such as the command already existing from an earlier load, is
 				// swallowed, so the add-in still connects.
 				Command command = commands.AddNamedCommand(addInInstance, "DotExplorerAddin", "Ralvatec .NET Explorer", "Executes the command for Ralvatec .NET Explorer", false, 104, ref contextGUIDS, (int)(vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled));
-				CommandBar commandBar = (CommandBar)commandBars["Tools"];
+				CommandBar commandBar = commandBars["Tools"];
 				command.AddControl(commandBar,1);
 				
 			}
@@ -66,7 +66,7 @@ namespace DotExplorerAddin
 				// Full name is ProgId plus the short name given to AddNamedCommand.
 				if(commandName ==  "DotExplorerAddin.Connect.DotExplorerAddin")
 				{
-					status = (vsCommandStatus)vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
+					status = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
 				}
 			}
 		}

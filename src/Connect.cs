@@ -136,7 +136,7 @@ namespace DotExplorerAddin
 			}
 			psi.FileName = exePath;
 			psi.WindowStyle = ProcessWindowStyle.Normal;
-			System.Diagnostics.Process process = System.Diagnostics.Process.Start(psi);
+			System.Diagnostics.Process.Start(psi);
 		}
 		
 		private string GetProjectOutputFile(Project prj)
